@@ -19,8 +19,8 @@ public class LogFile
 
 public class Server
 {
-    public readonly Dictionary<string, string> Logins = new Dictionary<string, string>();
-    public readonly HashSet<string> NoPermission = new HashSet<string>();
+    private readonly Dictionary<string, string> Logins = new Dictionary<string, string>();
+    private readonly HashSet<string> NoPermission = new HashSet<string>();
     public readonly Dictionary<string, LogFile> Databases = new Dictionary<string, LogFile>(StringComparer.OrdinalIgnoreCase);
     public int Port;
 
