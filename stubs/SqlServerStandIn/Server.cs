@@ -136,6 +136,7 @@ public class Server
         login = windows ? "Windows login" : user;
         MemoryStream reply = new MemoryStream();
         BinaryWriter w = new BinaryWriter(reply);
+        ushort status = 0x0002;
         if (!windows && !(Logins.TryGetValue(user, out known) && known == password))
             Error(w, 18456, 14, "Login failed for user '" + user + "'.");
         else if (!Databases.ContainsKey(database))
@@ -144,12 +145,10 @@ public class Server
             Token(w, 0xE3, t => { t.Write((byte)1); VarChar(t, database); VarChar(t, "master"); });
             Token(w, 0xE3, t => { t.Write(new byte[] { 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 }); });
             Token(w, 0xAD, t => { t.Write(new byte[] { 1, 0x74, 0, 0, 0x04 }); VarChar(t, "SqlServerStandIn"); t.Write(new byte[] { 15, 0, 0, 0 }); });
-            Done(w, 0xFD, 0);
-            Console.WriteLine("login taken: " + login + " to " + database);
-            return reply.ToArray();
+            status = 0;
         }
-        Done(w, 0xFD, 0x0002);
-        Console.WriteLine("login refused: " + login + " to " + database);
+        Done(w, 0xFD, status);
+        Console.WriteLine((status == 0 ? "login taken: " : "login refused: ") + login + " to " + database);
         return reply.ToArray();
     }
 
@@ -176,21 +175,20 @@ public class Server
         }
         MemoryStream reply = new MemoryStream();
         BinaryWriter w = new BinaryWriter(reply);
-        byte done = (byte)(type == 0x03 ? 0xFE : 0xFD);
-        if (statement.Contains("DBCC SQLPERF") && NoPermission.Contains(login)) {
-            Error(w, 297, 16, "The user does not have permission to perform this action.");
-            Done(w, done, 0x0002);
-            return reply.ToArray();
-        }
+        ushort status = 0;
         string database;
         LogFile log;
-        if (statement.Contains("DBCC SHRINKFILE") && parameters.TryGetValue("@dbName", out database) && Databases.TryGetValue(database, out log))
+        if (statement.Contains("DBCC SQLPERF") && NoPermission.Contains(login)) {
+            Error(w, 297, 16, "The user does not have permission to perform this action.");
+            status = 0x0002;
+        }
+        else if (statement.Contains("DBCC SHRINKFILE") && parameters.TryGetValue("@dbName", out database) && Databases.TryGetValue(database, out log))
             lock (log) {
                 double before = log.SizeMB;
                 log.SizeMB = Math.Ceiling(log.UsedMB);
                 Console.WriteLine("log of " + database + " shrunk from " + before + " MB to " + log.SizeMB + " MB");
             }
-        Done(w, done, 0);
+        Done(w, (byte)(type == 0x03 ? 0xFE : 0xFD), status);
         return reply.ToArray();
     }
 
