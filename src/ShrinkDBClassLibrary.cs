@@ -71,7 +71,7 @@ public class ShrinkDBClassLibrary
         SqlTXT += " DECLARE @sql NVARCHAR(MAX) " + ", @databaseName NVARCHAR(255) " + ", @logFileName NVARCHAR(255) " + "  DECLARE @spaceUsed FLOAT, @currentLogId INT, @totalLogs INT, @error INT ";
         SqlTXT += " SET @sql = '' SET @currentLogId = 0 " + " INSERT INTO @tblLogUsage " + " EXEC ('DBCC SQLPERF(LOGSPACE) WITH NO_INFOMSGS') " + " INSERT INTO @filesToShrink( " + " databaseName, " + " LogFilename, " + " LogSize, " + " SpaceUsed) " + " SELECT " +
                                             " d.name, " + " f.name, " + " LogSize, " + " (LogSize * (PercentLogSpaceUsed / 100)) AS SpaceUsed " + " FROM sys.master_files f " + " JOIN sys.databases d ON f.database_id = d.database_id " + " JOIN @tblLogUsage u ON u.DatabaseName = d.[name] " + " WHERE f.type_desc = N'LOG' " + " AND d.[name] IN (@dbName)";
-        SqlTXT += " SELECT @totalLogs = COUNT(LogId) FROM @filesToShrink " + " WHILE @currentLogId < @totalLogs " + " BEGIN " + "      SELECT TOP 1 " + "      @currentLogId = LogId, " + "      @logFileName = LogFileName, " + "      @spaceUsed = SpaceUsed, " + "      @databaseName = DatabaseName " + "      FROM @filesToShrink " + "      WHERE Logid > @currentLogId " + "      SET @sql = @sql + N'USE ' + @databaseName + ' " + "         DBCC SHRINKFILE (''' + @logFileName + ''', ' + " + "      CAST(CEILING(@spaceUsed) AS VARCHAR(10)) + ') WITH NO_INFOMSGS;' " +
+        SqlTXT += " SELECT @totalLogs = COUNT(LogId) FROM @filesToShrink " + " WHILE @currentLogId < @totalLogs " + " BEGIN " + "      SELECT TOP 1 " + "      @currentLogId = LogId, " + "      @logFileName = LogFileName, " + "      @spaceUsed = SpaceUsed, " + "      @databaseName = DatabaseName " + "      FROM @filesToShrink " + "      WHERE Logid > @currentLogId " + "      SET @sql = @sql + N'USE ' + QUOTENAME(@databaseName) + ' " + "         DBCC SHRINKFILE (''' + @logFileName + ''', ' + " + "      CAST(CEILING(@spaceUsed) AS VARCHAR(10)) + ') WITH NO_INFOMSGS;' " +
                                             " End " + " EXEC sp_executesql @sql ";
         Cmd = new SqlCommand(SqlTXT, MyConn);
         Cmd.Parameters.AddWithValue("@dbName", MyDatabase.ToString());
@@ -80,6 +80,7 @@ public class ShrinkDBClassLibrary
             Cmd.ExecuteNonQuery();
         }
         catch (Exception ex) {
+            MyConn.Close();
             MsgContent = "error in shrink database : " + MyDatabase.ToString() + " " + ex.Message.ToString();
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox(MsgContent, Constants.vbOKOnly);
@@ -163,7 +164,7 @@ public class ShrinkDBClassLibrary
         SqlTXT += " DECLARE @sql NVARCHAR(MAX) " + ", @databaseName NVARCHAR(255) " + ", @logFileName NVARCHAR(255) " + "  DECLARE @spaceUsed FLOAT, @currentLogId INT, @totalLogs INT, @error INT ";
         SqlTXT += " SET @sql = '' SET @currentLogId = 0 " + " INSERT INTO @tblLogUsage " + " EXEC ('DBCC SQLPERF(LOGSPACE) WITH NO_INFOMSGS') " + " INSERT INTO @filesToShrink( " + " databaseName, " + " LogFilename, " + " LogSize, " + " SpaceUsed) " + " SELECT " +
                                             " d.name, " + " f.name, " + " LogSize, " + " (LogSize * (PercentLogSpaceUsed / 100)) AS SpaceUsed " + " FROM sys.master_files f " + " JOIN sys.databases d ON f.database_id = d.database_id " + " JOIN @tblLogUsage u ON u.DatabaseName = d.[name] " + " WHERE f.type_desc = N'LOG' " + " AND d.[name] IN (@dbName)";
-        SqlTXT += " SELECT @totalLogs = COUNT(LogId) FROM @filesToShrink " + " WHILE @currentLogId < @totalLogs " + " BEGIN " + "      SELECT TOP 1 " + "      @currentLogId = LogId, " + "      @logFileName = LogFileName, " + "      @spaceUsed = SpaceUsed, " + "      @databaseName = DatabaseName " + "      FROM @filesToShrink " + "      WHERE Logid > @currentLogId " + "      SET @sql = @sql + N'USE ' + @databaseName + ' " + "         DBCC SHRINKFILE (''' + @logFileName + ''', ' + " + "      CAST(CEILING(@spaceUsed) AS VARCHAR(10)) + ') WITH NO_INFOMSGS;' " +
+        SqlTXT += " SELECT @totalLogs = COUNT(LogId) FROM @filesToShrink " + " WHILE @currentLogId < @totalLogs " + " BEGIN " + "      SELECT TOP 1 " + "      @currentLogId = LogId, " + "      @logFileName = LogFileName, " + "      @spaceUsed = SpaceUsed, " + "      @databaseName = DatabaseName " + "      FROM @filesToShrink " + "      WHERE Logid > @currentLogId " + "      SET @sql = @sql + N'USE ' + QUOTENAME(@databaseName) + ' " + "         DBCC SHRINKFILE (''' + @logFileName + ''', ' + " + "      CAST(CEILING(@spaceUsed) AS VARCHAR(10)) + ') WITH NO_INFOMSGS;' " +
                                             " End " + " EXEC sp_executesql @sql ";
         Cmd = new SqlCommand(SqlTXT, MyConn);
         Cmd.Parameters.AddWithValue("@dbName", MyDatabase.ToString());
@@ -172,6 +173,7 @@ public class ShrinkDBClassLibrary
             Cmd.ExecuteNonQuery();
         }
         catch (Exception ex) {
+            MyConn.Close();
             MsgContent = "error in shrink database : " + MyDatabase.ToString() + " " + ex.Message.ToString();
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox(MsgContent, Constants.vbOKOnly);

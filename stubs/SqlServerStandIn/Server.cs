@@ -8,6 +8,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace SqlServerStandIn
@@ -178,8 +179,15 @@ public class Server
         ushort status = 0;
         string database;
         LogFile log;
+        int plain;
         if (statement.Contains("DBCC SQLPERF") && NoPermission.Contains(login)) {
             Error(w, 297, 16, "The user does not have permission to perform this action.");
+            status = 0x0002;
+        }
+        else if (statement.Contains("N'USE ' + @databaseName") && parameters.TryGetValue("@dbName", out database)
+                 && (plain = Regex.Match(database, @"^[\p{L}_@#][\p{L}\p{Nd}_@#$]*").Length) < database.Length) {
+            // The batch runs "USE " + the name as it stands, which then must be a plain identifier.
+            Error(w, 102, 15, "Incorrect syntax near '" + database[plain] + "'.");
             status = 0x0002;
         }
         else if (statement.Contains("DBCC SHRINKFILE") && parameters.TryGetValue("@dbName", out database) && Databases.TryGetValue(database, out log))

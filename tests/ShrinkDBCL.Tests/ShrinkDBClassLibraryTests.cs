@@ -13,7 +13,8 @@ public class ShrinkDBClassLibraryTests : IDisposable
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     private readonly Server server = Server.Start(new[] { "--port", "0", "--login", "sa:Secret1", "--login", "reader:Read1:noperm",
-                                                          "--database", "Sales:100:12.5", "--database", "Stock:40:50" });
+                                                          "--database", "Sales:100:12.5", "--database", "Stock:40:50",
+                                                          "--database", "Sales-2024:20:25" });
 
     public ShrinkDBClassLibraryTests() {
         Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
@@ -87,6 +88,17 @@ public class ShrinkDBClassLibraryTests : IDisposable
 
         Assert.Equal(20, server.Databases["Stock"].SizeMB);
         Assert.Equal(new[] { "end of shrink database : Stock" }, Messages(EventLogEntryType.SuccessAudit));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DatabaseNameWithHyphenIsShrunk(bool old) {
+        Shrink(old, Address, "Sales-2024", "sa", "Secret1");
+
+        Assert.Equal(5, server.Databases["Sales-2024"].SizeMB);
+        Assert.Equal("end of shrink database : Sales-2024", Messages(EventLogEntryType.SuccessAudit).Last());
+        Assert.Empty(Messages(EventLogEntryType.Error));
     }
 
     [Fact]
