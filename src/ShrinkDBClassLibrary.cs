@@ -33,14 +33,14 @@ public class ShrinkDBClassLibrary
         if (MyServer.ToString() == "") {
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox("Must Provide Servername", Constants.vbOKCancel);
-            WriteEventViewr("Must Provide Servername", false);
+            WriteEventViewer("Must Provide Servername", false);
             MyError = true;
         }
 
         if (MyDatabase.ToString() == "") {
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox("Must Provide Database", Constants.vbOKCancel);
-            WriteEventViewr("Must Provide Database", false);
+            WriteEventViewer("Must Provide Database", false);
             MyError = true;
         }
 
@@ -62,7 +62,7 @@ public class ShrinkDBClassLibrary
             MsgContent = "error in connection database : " + MyDatabase.ToString() + " " + ex.Message.ToString();
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox(MsgContent, Constants.vbOKOnly);
-            WriteEventViewr(MsgContent, false);
+            WriteEventViewer(MsgContent, false);
             return;
         }
 
@@ -84,18 +84,18 @@ public class ShrinkDBClassLibrary
             MsgContent = "error in shrink database : " + MyDatabase.ToString() + " " + ex.Message.ToString();
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox(MsgContent, Constants.vbOKOnly);
-            WriteEventViewr(MsgContent, false);
+            WriteEventViewer(MsgContent, false);
             return;
         }
 
         MyConn.Close();
 
         MsgContent = "end of shrink database : " + MyDatabase.ToString();
-        WriteEventViewr(MsgContent, true);
+        WriteEventViewer(MsgContent, true);
     }
 
     public void ShrinkLog(string InputServer, string InputDatabase, string InputUserID, string InputPassword, string InputShowMsg) {
-        WriteEventViewr("Calling ShrinkLog()...", true);
+        WriteEventViewer("Calling ShrinkLog()...", true);
 
         string Cn, MsgContent;
         SqlCommand Cmd;
@@ -112,50 +112,50 @@ public class ShrinkDBClassLibrary
         MyPassword = InputPassword;
         MyShowMsg = InputShowMsg;
 
-        WriteEventViewr("STEP 1.", true);
+        WriteEventViewer("STEP 1.", true);
         if (MyServer.ToString() == "") {
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox("Must Provide Servername", Constants.vbOKCancel);
-            WriteEventViewr("Must Provide Servername", false);
+            WriteEventViewer("Must Provide Servername", false);
             MyError = true;
         }
 
-        WriteEventViewr("STEP 2.", true);
+        WriteEventViewer("STEP 2.", true);
         if (MyDatabase.ToString() == "") {
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox("Must Provide Database", Constants.vbOKCancel);
-            WriteEventViewr("Must Provide Database", false);
+            WriteEventViewer("Must Provide Database", false);
             MyError = true;
         }
 
-        WriteEventViewr("STEP 3.", true);
+        WriteEventViewer("STEP 3.", true);
         if (MyUserID == "") {
-            WriteEventViewr("STEP 3.1.", true);
+            WriteEventViewer("STEP 3.1.", true);
             MyTrusted = true;
-            WriteEventViewr("STEP 3.2.", true);
+            WriteEventViewer("STEP 3.2.", true);
         }
 
-        WriteEventViewr("STEP 4.", true);
+        WriteEventViewer("STEP 4.", true);
         if (MyError)
             return;
 
-        WriteEventViewr("STEP 5.", true);
+        WriteEventViewer("STEP 5.", true);
         if (MyTrusted == false)
             Cn = "Data Source=" + MyServer.ToString() + ";Database=" + MyDatabase.ToString() + ";UID=" + MyUserID.ToString() + ";Pwd=" + MyPassword.ToString() + "";
         else
             Cn = "Data Source=" + MyServer.ToString() + ";Database=" + MyDatabase.ToString() + ";Integrated Security=SSPI";
 
-        WriteEventViewr("ConnectionString : " + (MyTrusted ? Cn : Cn.Replace(";Pwd=" + MyPassword.ToString(), ";Pwd=*****")), true);
+        WriteEventViewer("ConnectionString : " + (MyTrusted ? Cn : Cn.Replace(";Pwd=" + MyPassword.ToString(), ";Pwd=*****")), true);
         MyConn = new SqlConnection(Cn);
         try {
             MyConn.Open();
-            WriteEventViewr("Connection Opened.", true);
+            WriteEventViewer("Connection Opened.", true);
         }
         catch (Exception ex) {
             MsgContent = "error in connection database : " + MyDatabase.ToString() + " " + ex.Message.ToString();
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox(MsgContent, Constants.vbOKOnly);
-            WriteEventViewr(MsgContent, false);
+            WriteEventViewer(MsgContent, false);
             return;
         }
 
@@ -177,17 +177,17 @@ public class ShrinkDBClassLibrary
             MsgContent = "error in shrink database : " + MyDatabase.ToString() + " " + ex.Message.ToString();
             if (MyShowMsg.ToLower().ToString() == "yes")
                 Interaction.MsgBox(MsgContent, Constants.vbOKOnly);
-            WriteEventViewr(MsgContent, false);
+            WriteEventViewer(MsgContent, false);
             return;
         }
 
         MyConn.Close();
 
         MsgContent = "end of shrink database : " + MyDatabase.ToString();
-        WriteEventViewr(MsgContent, true);
+        WriteEventViewer(MsgContent, true);
     }
 
-    private void WriteEventViewr(string eventin, bool errortype) {
+    private void WriteEventViewer(string eventin, bool errortype) {
         string sOutput;
         string sSource, sLog, sEvent, sMachine;
         System.Int32 sEventID;
