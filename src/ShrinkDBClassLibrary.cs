@@ -187,7 +187,7 @@ public class ShrinkDBClassLibrary
         WriteEventViewer(MsgContent, true);
     }
 
-    private void WriteEventViewer(string eventin, bool errortype) {
+    private void WriteEventViewer(string eventin, bool success) {
         string sOutput;
         string sSource, sLog, sEvent, sMachine;
         System.Int32 sEventID;
@@ -203,7 +203,7 @@ public class ShrinkDBClassLibrary
 
         sOutput = sEvent;
 
-        if (!errortype) {
+        if (!success) {
             EventLog.WriteEntry(sSource, sEvent, EventLogEntryType.Error, sEventID);
         }
 
