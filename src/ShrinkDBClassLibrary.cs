@@ -188,20 +188,16 @@ public class ShrinkDBClassLibrary
     }
 
     private void WriteEventViewer(string eventin, bool success) {
-        string sOutput;
-        string sSource, sLog, sEvent, sMachine;
+        string sSource, sLog, sEvent;
         System.Int32 sEventID;
 
         sSource = "ClassShrinkDB";
         sLog = "Application";
         sEvent = eventin;
-        sMachine = ".";
         sEventID = 20000;
 
         if (!EventLog.SourceExists(sSource))
             EventLog.CreateEventSource(sSource, sLog);
-
-        sOutput = sEvent;
 
         if (!success) {
             EventLog.WriteEntry(sSource, sEvent, EventLogEntryType.Error, sEventID);
