@@ -87,7 +87,7 @@ namespace ShrinkDBCL.My {
                     if (attribute.IsNamespaceDeclaration) {
                         XNamespace nsLook = attribute.Annotation<XNamespace>();
                         if (nsLook != null) {
-                            for (int i = 0, loopTo = ns.Length - 1; i <= loopTo; i++) {
+                            for (int i = 0; i < ns.Length; i++) {
                                 if (nsLook == ns[i]) {
                                     attribute.Remove();
                                     break;
